@@ -1,6 +1,7 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const { spawnSync } = require('node:child_process');
+const fs = require('node:fs');
 const path = require('node:path');
 
 // Runs host/index.js as the README starts it, writing the given lines to its standard input.
@@ -36,4 +37,13 @@ test('job 2: a bad button sends nothing, a bad axis still sends the buttons', ()
   assert.match(stdout, /FormatException/);
   assert.deepStrictEqual(reports, [
     'report X LeftThumbX=0 LeftThumbY=0 RightThumbX=0 RightThumbY=0 LeftTrigger=0 RightTrigger=0']);
+});
+
+test('job 3: ViGEmControl.dll carries the ViGEm client inside itself', () => {
+  const files = fs.readdirSync(path.join(__dirname, '../../src/bin/Debug/net48'));
+  assert.ok(files.includes('ViGEmControl.dll'));
+  assert.ok(!files.includes('Nefarius.ViGEmClient.dll'));
+  const { stdout, reports } = run({ buttons: [0, 1, 0, 0], triggers: [0, 0], axes: [0, 0, 0, 0] });
+  assert.match(stdout, /connected Xbox 360 pad/);
+  assert.strictEqual(reports.length, 1);
 });

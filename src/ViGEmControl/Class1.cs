@@ -123,6 +123,12 @@ namespace ViGEmControl
     /// </summary>
     public class Startup
     {
+        // Hooks the embedded ViGEm client in before Invoke needs it.
+        static Startup()
+        {
+            Costura.AssemblyLoader.Attach();
+        }
+
         public async Task<object> Invoke(dynamic none)
         {
             try
