@@ -91,9 +91,9 @@ namespace Costura
             // memory so the caller gets a seekable stream with a known Length.
             if (fullname.EndsWith(".compressed"))
             {
-                using (var gzipStream = thisAssembly.GetManifestResourceStream(fullname))
+                using (var compressedStream = thisAssembly.GetManifestResourceStream(fullname))
 #pragma warning disable IDISP013 // Await in using.
-                using (var deflateStream = new DeflateStream(gzipStream, CompressionMode.Decompress))
+                using (var deflateStream = new DeflateStream(compressedStream, CompressionMode.Decompress))
 #pragma warning restore IDISP013 // Await in using.
                 {
                     var memStream = new MemoryStream();
