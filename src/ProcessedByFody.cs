@@ -5,5 +5,5 @@ internal class ProcessedByFody
     /// Holds the Fody and Costura version strings as constants.
     /// </summary>
     internal const string FodyVersion = "2.2.0";
-        internal const string Costura = "1.6.2.0";
+    internal const string Costura = "1.6.2.0";
 }

@@ -136,16 +136,16 @@ namespace Costura
             }
 
             byte[] assemblyData;
-                    using (var stream = LoadStream(assemblyNames, assemblyName))
-        {
-            if (stream == null)
+            using (var stream = LoadStream(assemblyNames, assemblyName))
             {
-                return null;
-            }
+                if (stream == null)
+                {
+                    return null;
+                }
 
-            // ReSharper disable once PossibleNullReferenceException
-            assemblyData = ReadStream(stream);
-        }
+                // ReSharper disable once PossibleNullReferenceException
+                assemblyData = ReadStream(stream);
+            }
 
             // Symbols are optional. When present, they are loaded together with the assembly.
             using (var stream = LoadStream(symbolNames, assemblyName))
